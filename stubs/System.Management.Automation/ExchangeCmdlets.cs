@@ -16,16 +16,16 @@ namespace System.Management.Automation.Runspaces
 
         internal static Collection<PSObject> Invoke(Command command, bool bExchange)
         {
-            string strPath = Environment.GetEnvironmentVariable("EXCHANGE_RECIPIENTS");
-            if (String.IsNullOrEmpty(strPath))
-            {
-                strPath = "recipients.xml";
-            }
-            XElement recipients = File.Exists(strPath) ? XElement.Load(strPath) : new XElement("Recipients");
-            Collection<PSObject> results = new Collection<PSObject>();
-
             if (bExchange)
             {
+                string strPath = Environment.GetEnvironmentVariable("EXCHANGE_RECIPIENTS");
+                if (String.IsNullOrEmpty(strPath))
+                {
+                    strPath = "recipients.xml";
+                }
+                XElement recipients = File.Exists(strPath) ? XElement.Load(strPath) : new XElement("Recipients");
+                Collection<PSObject> results = new Collection<PSObject>();
+
                 switch (command.CommandText.ToLowerInvariant())
                 {
                     case "get-user":
