@@ -127,13 +127,6 @@ namespace BeltaNex
                                 xWriter.WriteElementString("Result", strError);
                                 xWriter.WriteElementString("Status", "0");
                                 xWriter.WriteEndElement();
-
-                                xWriter.WriteEndDocument();
-                                xWriter.Flush();
-                                xWriter = null;
-                                strXmlOutPut = sw.ToString();
-                                sw.Flush();
-                                return strXmlOutPut;
                             }
                             else
                             {
@@ -197,6 +190,10 @@ namespace BeltaNex
                                     {
                                         pipeline.Commands.Add(newMailboxCommand);
                                         Collection<PSObject> mailboxResults = pipeline.Invoke();
+                                        if (pipeline.Error.Count > 0)
+                                        {
+                                            throw new Exception(pipeline.Error.Read().ToString());
+                                        }
                                     }
                                     catch (Exception ex)
                                     {
@@ -205,7 +202,8 @@ namespace BeltaNex
                                         xWriter.WriteElementString("Result", ex.Message);
                                         xWriter.WriteElementString("Status", "0");
                                         xWriter.WriteEndElement();
-                                        break;
+                                        runspace.Close();
+                                        continue;
                                     }
                                     xWriter.WriteStartElement("MailboxInfo");
                                     xWriter.WriteElementString("MailboxName", reader_Mailbox.GetAttribute("Name"));
@@ -318,13 +316,6 @@ namespace BeltaNex
                                 xWriter.WriteElementString("Result", strError);
                                 xWriter.WriteElementString("Status", "0");
                                 xWriter.WriteEndElement();
-
-                                xWriter.WriteEndDocument();
-                                xWriter.Flush();
-                                xWriter = null;
-                                strXmlOutPut = sw.ToString();
-                                sw.Flush();
-                                return strXmlOutPut;
                             }
                             else
                             {
@@ -366,6 +357,10 @@ namespace BeltaNex
                                     {
                                         pipeline.Commands.Add(enableMailboxCommand);
                                         Collection<PSObject> mailboxResults = pipeline.Invoke();
+                                        if (pipeline.Error.Count > 0)
+                                        {
+                                            throw new Exception(pipeline.Error.Read().ToString());
+                                        }
                                     }
                                     catch (Exception ex)
                                     {

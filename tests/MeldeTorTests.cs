@@ -32,9 +32,14 @@ namespace BeltaNex.Tests
             return String.Format("<UserDetails Alias=\"{0}\" Database=\"DB01\" Name=\"{0} Name\" DisplayName=\"{0}\" UserPrincipalName=\"{0}@example.local\" Password=\"P@ss1\"/>", strAlias);
         }
 
+        private static XElement[] Infos(string strAnswer)
+        {
+            return XDocument.Parse(strAnswer).Root.Elements("MailboxInfo").ToArray();
+        }
+
         private static XElement Info(string strAnswer)
         {
-            return XDocument.Parse(strAnswer).Root.Elements("MailboxInfo").Single();
+            return Infos(strAnswer).Single();
         }
 
         private string RecipientType(string strAlias)
@@ -51,18 +56,21 @@ namespace BeltaNex.Tests
             Assert.Equal("1", (string)info.Element("Status"));
             Assert.Equal("UserMailbox", RecipientType("jdoe"));
 
-            info = Info(new MeldeTor().CreateMailbox(Server("2010"), User("jdoe")));
-            Assert.Equal("Already created", (string)info.Element("Result"));
-            Assert.Equal("0", (string)info.Element("Status"));
+            XElement[] infos = Infos(new MeldeTor().CreateMailbox(Server("2010"), "<Users>" + User("jdoe") + User("asmith") + "</Users>"));
+            Assert.Equal("Already created", (string)infos[0].Element("Result"));
+            Assert.Equal("0", (string)infos[0].Element("Status"));
+            Assert.Equal("1", (string)infos[1].Element("Status"));
+            Assert.Equal("UserMailbox", RecipientType("asmith"));
         }
 
         [Fact]
-        public void CreateMailboxForAliasOfUserAnswersError()
+        public void CreateMailboxForAliasOfUserAnswersErrorAndGoesOn()
         {
-            XElement info = Info(new MeldeTor().CreateMailbox(Server("2010"), User("jroe")));
-            Assert.Contains("jroe", (string)info.Element("Result"));
-            Assert.Equal("0", (string)info.Element("Status"));
+            XElement[] infos = Infos(new MeldeTor().CreateMailbox(Server("2010"), "<Users>" + User("jroe") + User("asmith") + "</Users>"));
+            Assert.Contains("jroe", (string)infos[0].Element("Result"));
+            Assert.Equal("0", (string)infos[0].Element("Status"));
             Assert.Equal("User", RecipientType("jroe"));
+            Assert.Equal("1", (string)infos[1].Element("Status"));
         }
 
         [Fact]
@@ -73,9 +81,10 @@ namespace BeltaNex.Tests
             Assert.Equal("1", (string)info.Element("Status"));
             Assert.Equal("UserMailbox", RecipientType("jroe"));
 
-            info = Info(new MeldeTor().EnableADMailbox(Server("2010"), User("nobody")));
-            Assert.Contains("nobody", (string)info.Element("Result"));
-            Assert.Equal("0", (string)info.Element("Status"));
+            XElement[] infos = Infos(new MeldeTor().EnableADMailbox(Server("2010"), "<Users>" + User("jroe") + User("nobody") + "</Users>"));
+            Assert.Equal("Already created", (string)infos[0].Element("Result"));
+            Assert.Contains("nobody", (string)infos[1].Element("Result"));
+            Assert.Equal("0", (string)infos[1].Element("Status"));
         }
 
         [Fact]

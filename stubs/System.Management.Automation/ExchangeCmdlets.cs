@@ -2,7 +2,8 @@
 // The organisation's recipients are kept in the XML file named by the environment variable EXCHANGE_RECIPIENTS,
 // else recipients.xml in the current directory: <Recipients><Recipient Name=".." Alias=".." UserPrincipalName=".."
 // Database=".." RecipientType="User|UserMailbox"/></Recipients>. A missing file is an organisation with no recipients,
-// and every change is written back.
+// and every change is written back. As Exchange's cmdlets do, a cmdlet writes an error about a recipient to the
+// pipeline's error stream (WrittenError) and Invoke() goes on; an unknown cmdlet or an invalid argument is thrown.
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
@@ -45,7 +46,7 @@ namespace System.Management.Automation.Runspaces
                             string strValue = Parameter(command, strAttribute, strAttribute != "Alias");
                             if (strValue != null && Find(recipients, strValue) != null)
                             {
-                                throw new InvalidOperationException(String.Format("The {0} '{1}' is already being used.", strAttribute, strValue));
+                                throw new WrittenError(String.Format("The {0} '{1}' is already being used.", strAttribute, strValue));
                             }
                             mailbox.SetAttributeValue(strAttribute, strValue);
                         }
@@ -60,7 +61,7 @@ namespace System.Management.Automation.Runspaces
                         XElement recipient = Existing(recipients, strIdentity);
                         if ((string)recipient.Attribute("RecipientType") == "UserMailbox")
                         {
-                            throw new InvalidOperationException(String.Format("The user '{0}' already has a mailbox.", strIdentity));
+                            throw new WrittenError(String.Format("The user '{0}' already has a mailbox.", strIdentity));
                         }
                         recipient.SetAttributeValue("Database", Parameter(command, "Database", false));
                         recipient.SetAttributeValue("RecipientType", "UserMailbox");
@@ -93,9 +94,16 @@ namespace System.Management.Automation.Runspaces
             XElement recipient = Find(recipients, strIdentity);
             if (recipient == null)
             {
-                throw new InvalidOperationException(String.Format("The operation couldn't be performed because object '{0}' couldn't be found.", strIdentity));
+                throw new WrittenError(String.Format("The operation couldn't be performed because object '{0}' couldn't be found.", strIdentity));
             }
             return recipient;
+        }
+    }
+
+    internal class WrittenError : Exception
+    {
+        internal WrittenError(string message) : base(message)
+        {
         }
     }
 }

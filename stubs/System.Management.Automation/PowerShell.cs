@@ -69,10 +69,11 @@ namespace System.Management.Automation
             return new PowerShell();
         }
 
+        // Written errors are dropped: BeltaNex reads only the results.
         public Collection<T> Invoke<T>()
         {
             Collection<T> results = new Collection<T>();
-            foreach (PSObject result in Runspace.Invoke(Commands.Commands))
+            foreach (PSObject result in Runspace.Invoke(Commands.Commands, new PipelineReader<object>()))
             {
                 results.Add((T)(object)result);
             }

@@ -93,8 +93,8 @@ namespace System.Management.Automation.Runspaces
             return new Pipeline(this);
         }
 
-        // Runs the commands in turn and answers what the last one returned.
-        internal Collection<PSObject> Invoke(IEnumerable<Command> commands)
+        // Runs the commands in turn and answers what the last one returned; written errors go to errors.
+        internal Collection<PSObject> Invoke(IEnumerable<Command> commands, PipelineReader<object> errors)
         {
             if (!bOpen)
             {
@@ -103,7 +103,15 @@ namespace System.Management.Automation.Runspaces
             Collection<PSObject> results = new Collection<PSObject>();
             foreach (Command command in commands)
             {
-                results = ExchangeCmdlets.Invoke(command, bExchange);
+                try
+                {
+                    results = ExchangeCmdlets.Invoke(command, bExchange);
+                }
+                catch (WrittenError error)
+                {
+                    results = new Collection<PSObject>();
+                    errors.Write(error.Message);
+                }
             }
             return results;
         }
@@ -120,13 +128,35 @@ namespace System.Management.Automation.Runspaces
 
         public Collection<Command> Commands { get; } = new Collection<Command>();
 
+        public PipelineReader<object> Error { get; } = new PipelineReader<object>();
+
         public Collection<PSObject> Invoke()
         {
-            return runspace.Invoke(Commands);
+            return runspace.Invoke(Commands, Error);
         }
 
         public void Dispose()
         {
+        }
+    }
+
+    public class PipelineReader<T>
+    {
+        private readonly Queue<T> items = new Queue<T>();
+
+        internal void Write(T item)
+        {
+            items.Enqueue(item);
+        }
+
+        public int Count
+        {
+            get { return items.Count; }
+        }
+
+        public T Read()
+        {
+            return items.Count == 0 ? default(T) : items.Dequeue();
         }
     }
 
