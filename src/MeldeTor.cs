@@ -12,8 +12,8 @@ namespace BeltaNex
     [Guid("87611B5F-551E-41AF-9C91-6F32B638C606")]
     public interface IBeltaNex
     {
-        string CreateMailbox(string strServerCredential, string strMailboxTagXmlPath);
-        string EnableADMailbox(string strServerCredential, string strMailboxTagXmlPath);
+        string CreateMailbox(string strServerCredential, string strMailboxTagXml);
+        string EnableADMailbox(string strServerCredential, string strMailboxTagXml);
     }
 
     [ComVisible(true)]
@@ -57,7 +57,7 @@ namespace BeltaNex
 
         #endregion
 
-        public string CreateMailbox(string strServerCredential, string strMailboxTagXmlPath)
+        public string CreateMailbox(string strServerCredential, string strMailboxTagXml)
         {
             String strXmlOutPut = "";
             const string rootName = "CreateMailbox";
@@ -102,7 +102,7 @@ namespace BeltaNex
                 XmlDoc = new XmlDocument();
                 XmlDoc.XmlResolver = null;
 
-                XmlDoc.LoadXml(strMailboxTagXmlPath);
+                XmlDoc.LoadXml(strMailboxTagXml);
 
                 XmlReader reader_Mailbox = null;
                 XmlReaderSettings _settings = new XmlReaderSettings();
@@ -111,7 +111,7 @@ namespace BeltaNex
                 _settings.IgnoreComments = true;
                 try
                 {
-                    reader_Mailbox = XmlReader.Create(new System.IO.StringReader(strMailboxTagXmlPath), _settings);
+                    reader_Mailbox = XmlReader.Create(new System.IO.StringReader(strMailboxTagXml), _settings);
                     while (reader_Mailbox.Read())
                     {
                         if ((reader_Mailbox.Name.Equals("UserDetails"))
@@ -249,7 +249,7 @@ namespace BeltaNex
 
             return strXmlOutPut;
         }
-        public string EnableADMailbox(string strServerCredential, string strMailboxTagXmlPath)
+        public string EnableADMailbox(string strServerCredential, string strMailboxTagXml)
         {
             String strXmlOutPut = "";
             const string rootName = "CreateMailbox";
@@ -292,7 +292,7 @@ namespace BeltaNex
                 XmlDoc = new XmlDocument();
                 XmlDoc.XmlResolver = null;
 
-                XmlDoc.LoadXml(strMailboxTagXmlPath);
+                XmlDoc.LoadXml(strMailboxTagXml);
 
                 XmlReader reader_Mailbox = null;
                 XmlReaderSettings _settings = new XmlReaderSettings();
@@ -301,7 +301,7 @@ namespace BeltaNex
                 _settings.IgnoreComments = true;
                 try
                 {
-                    reader_Mailbox = XmlReader.Create(new System.IO.StringReader(strMailboxTagXmlPath), _settings);
+                    reader_Mailbox = XmlReader.Create(new System.IO.StringReader(strMailboxTagXml), _settings);
                     while (reader_Mailbox.Read())
                     {
                         if ((reader_Mailbox.Name.Equals("UserDetails"))
