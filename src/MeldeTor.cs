@@ -458,7 +458,7 @@ namespace BeltaNex
                     {
                         if (member.Name == "RecipientType")
                         {
-                            if (String.Equals(((Object)member.Value).ToString(), "UserMailbox", StringComparison.OrdinalIgnoreCase))
+                            if (String.Equals(member.Value.ToString(), "UserMailbox", StringComparison.OrdinalIgnoreCase))
                             {
                                 strError = "Already created";
                                 return true;
