@@ -138,7 +138,7 @@ namespace BeltaNex
                                     #region Connect to Exchange 2003 or 2007 Server
                                     RunspaceConfiguration rsConfig = RunspaceConfiguration.Create();
                                     PSSnapInException snapInException = null;
-                                    PSSnapInInfo info = rsConfig.AddPSSnapIn(
+                                    rsConfig.AddPSSnapIn(
                                         "Microsoft.Exchange.Management.PowerShell.Admin", out snapInException);
                                     runspace = RunspaceFactory.CreateRunspace(rsConfig);
                                     #endregion
@@ -189,7 +189,7 @@ namespace BeltaNex
                                     try
                                     {
                                         pipeline.Commands.Add(newMailboxCommand);
-                                        Collection<PSObject> mailboxResults = pipeline.Invoke();
+                                        pipeline.Invoke();
                                         if (pipeline.Error.Count > 0)
                                         {
                                             throw new Exception(pipeline.Error.Read().ToString());
@@ -211,7 +211,6 @@ namespace BeltaNex
                                     xWriter.WriteElementString("Status", "1");
                                     xWriter.WriteEndElement();
 
-                                    pipeline = null;
                                     runspace.Close();
                                     runspace = null;
                                 }
@@ -327,7 +326,7 @@ namespace BeltaNex
                                 {
                                     RunspaceConfiguration rsConfig = RunspaceConfiguration.Create();
                                     PSSnapInException snapInException = null;
-                                    PSSnapInInfo info = rsConfig.AddPSSnapIn(
+                                    rsConfig.AddPSSnapIn(
                                         "Microsoft.Exchange.Management.PowerShell.Admin", out snapInException);
                                     runspace = RunspaceFactory.CreateRunspace(rsConfig);
                                 }
@@ -356,7 +355,7 @@ namespace BeltaNex
                                     try
                                     {
                                         pipeline.Commands.Add(enableMailboxCommand);
-                                        Collection<PSObject> mailboxResults = pipeline.Invoke();
+                                        pipeline.Invoke();
                                         if (pipeline.Error.Count > 0)
                                         {
                                             throw new Exception(pipeline.Error.Read().ToString());
@@ -425,7 +424,7 @@ namespace BeltaNex
             {
                 RunspaceConfiguration rsConfig = RunspaceConfiguration.Create();
                 PSSnapInException snapInException = null;
-                PSSnapInInfo info = rsConfig.AddPSSnapIn(
+                rsConfig.AddPSSnapIn(
                     "Microsoft.Exchange.Management.PowerShell.Admin", out snapInException);
                 runspace = RunspaceFactory.CreateRunspace(rsConfig);
             }
