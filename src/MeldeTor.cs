@@ -285,7 +285,7 @@ namespace BeltaNex
             }
             reader.Close();
 
-            #region Create Mailbox
+            #region Enable Mailbox
             try
             {
                 XmlDoc = new XmlDocument();
@@ -337,7 +337,7 @@ namespace BeltaNex
                                 runspace.Open();
                                 #endregion
 
-                                #region Create Mailbox
+                                #region Enable Mailbox
                                 Pipeline pipeline = runspace.CreatePipeline();
 
                                 using (pipeline)
